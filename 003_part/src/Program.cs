@@ -156,8 +156,8 @@ internal class Program
             RunIgnoringFailure("sc.exe", "delete", "iConnectRUAgent");
             Thread.Sleep(500);
             var agentServicePath = Path.Combine(target, "iConnectRU.Agent.exe");
-            Required(Run("sc.exe", "create", "iConnectRUAgent", "binPath=\"" + agentServicePath + "\"",
-                "start=demand", "DisplayName=iConnectRU Agent"), "создать службу iConnectRU Agent");
+            Required(Run("sc.exe", "create", "iConnectRUAgent", "binPath=", "\"" + agentServicePath + "\"",
+                "start=", "demand", "DisplayName=", "iConnectRU Agent"), "создать службу iConnectRU Agent");
             GrantServiceControl("iConnectRUAgent", installingUserSid);
             Required(Run("sc.exe", "start", "iConnectRUAgent"), "запустить службу iConnectRU Agent");
             progress.ShowStatus("Создание ярлыков…", 85);
@@ -267,7 +267,7 @@ internal class Program
         {
             using var process = Process.GetProcessById(pid);
             if (!process.WaitForExit(30_000))
-                throw new TimeoutException("Приложение не завершилось перед обновлением");
+                throw new System.TimeoutException("Приложение не завершилось перед обновлением");
         }
         catch (ArgumentException)
         {
