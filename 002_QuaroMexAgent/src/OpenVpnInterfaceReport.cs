@@ -6,7 +6,7 @@ namespace QuaroMex.Agent;
 
 internal sealed record OpenVpnInterfaceReport(string Session, string Id, int Index)
 {
-    internal static string ReportPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "valvaLor", "runtime", "openvpn-interface.json");
+    internal static string ReportPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "iConnectRU", "runtime", "openvpn-interface.json");
 
     internal static async Task WriteFromEnvironmentAsync(string session)
     {
@@ -51,7 +51,8 @@ internal sealed record OpenVpnInterfaceReport(string Session, string Id, int Ind
             throw new InvalidDataException("Слишком большой отчёт интерфейса");
         }
 
-        var report = JsonSerializer.Deserialize<OpenVpnInterfaceReport>(json);
+        // Names bind case-insensitively, so both the written PascalCase and a lower-case report read.
+        var report = JsonSerializer.Deserialize<OpenVpnInterfaceReport>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
         // A report from another session is treated as stale even if otherwise well formed.
         if (report is null || !Guid.TryParseExact(session, "N", out _) || report.Session != session ||
             string.IsNullOrWhiteSpace(report.Id) || report.Index <= 0)

@@ -25,6 +25,8 @@ internal sealed record TransportPolicyConfiguration(
     Dictionary<string, int> CooldownSeconds,
     string ProbeUrl);
 
+internal sealed record AwgCandidate(string ServerId, string Configuration);
+
 internal sealed record ClientTransportPackage(
     AwgCandidate[] Awg,
     RealityConfiguration Reality,

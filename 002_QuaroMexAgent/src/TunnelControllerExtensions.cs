@@ -11,5 +11,5 @@ internal static class TunnelControllerExtensions
 {
     public static bool IsInstalled(this TunnelController _)
         => ServiceController.GetServices().Any(service =>
-            service.ServiceName.Equals("AmneziaWGTunnel$valvaLor", StringComparison.OrdinalIgnoreCase));
+            service.ServiceName.Equals("AmneziaWGTunnel$iConnectRU", StringComparison.OrdinalIgnoreCase));
 }
