@@ -118,4 +118,17 @@ internal sealed class ProvisioningClient(string token)
     private sealed record PendingResponse([property: JsonPropertyName("requestId")] string RequestId);
 
     private sealed record ErrorResponse([property: JsonPropertyName("message")] string? Message);
+
+    private sealed record EnrollmentRequest(
+        [property: JsonPropertyName("installation_id")] string InstallationId,
+        [property: JsonPropertyName("public_key")] string PublicKey,
+        [property: JsonPropertyName("client_version")] string ClientVersion,
+        [property: JsonPropertyName("device_name")] string DeviceName,
+        [property: JsonPropertyName("is_router")] bool IsRouter,
+        [property: JsonPropertyName("platform")] string Platform);
 }
+
+/// <summary>
+/// The enrollment server could not be reached or answered with a server error.
+/// </summary>
+internal sealed class ProvisioningUnavailableException(string message, Exception? inner) : Exception(message, inner);

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net.Http;
 using System.Net.Http.Json;
 
 namespace QuaroMex.Windows.Services;
