@@ -53,7 +53,7 @@ internal static class DiagnosticLog
     /// </summary>
     internal static string? ValidateToken(string? value)
     {
-        if (value is not null && (value.Length == 0 || value.Any(character => character is < '!' or > '~')))
+        if (value is not null && value.Any(character => character is < '!' or > '~'))
             throw new InvalidDataException("Сервер вернул некорректный ключ диагностики");
         return value;
     }

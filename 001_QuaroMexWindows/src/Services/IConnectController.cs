@@ -154,7 +154,7 @@ internal sealed class IConnectController(
     private static async Task<HttpResponseMessage> PostAsync(Uri address, string? token, HttpContent content)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, address) { Content = content };
-        if (token is not null)
+        if (!string.IsNullOrEmpty(token))
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         var response = await Http.SendAsync(request);
         try
