@@ -104,12 +104,13 @@ internal sealed class IConnectController(
         var pending = await LoadPendingAsync();
         if (pending.Count == 0) return;
         var package = await TransportPackageStore.LoadAsync();
+        var main = DiagnosticLog.ValidateUrl(package?.DiagnosticsUrl);
         var left = new List<RecoveryDiagnostic>();
         foreach (var diagnostic in pending)
         {
             try
             {
-                foreach (var address in Addresses(package, diagnostic.Targets))
+                foreach (var address in Addresses(package, main, diagnostic.Targets))
                     (await PostAsync(address, package?.DiagnosticsToken, JsonContent.Create(diagnostic))).Dispose();
             }
             catch (Exception exception)
@@ -128,7 +129,13 @@ internal sealed class IConnectController(
     public async Task<string> UploadDiagnosticsAsync()
     {
         var package = await TransportPackageStore.LoadAsync();
-        var log = await File.ReadAllBytesAsync(DiagnosticLog.PathName);
+        // The log stays open for appending meanwhile, so it is read with write sharing allowed.
+        byte[] log;
+        await using (var file = new FileStream(DiagnosticLog.PathName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+        {
+            log = new byte[file.Length];
+            await file.ReadExactlyAsync(log);
+        }
         var main = DiagnosticLog.ValidateUrl(package?.DiagnosticsUrl);
         string requestId;
         using (var response = await PostAsync(main, package?.DiagnosticsToken, new ByteArrayContent(log)))
@@ -136,14 +143,13 @@ internal sealed class IConnectController(
             requestId = (await response.Content.ReadFromJsonAsync<UploadResponse>())?.RequestId
                 ?? throw new InvalidDataException("Сервер диагностики не вернул код");
         }
-        foreach (var address in Addresses(package, agent.AttemptedDiagnosticTargets).Where(address => address != main))
+        foreach (var address in Addresses(package, main, agent.AttemptedDiagnosticTargets).Where(address => address != main))
             (await PostAsync(address, package?.DiagnosticsToken, new ByteArrayContent(log))).Dispose();
         return requestId;
     }
 
-    private static IEnumerable<Uri> Addresses(ClientTransportPackage? package, IEnumerable<string> targets)
+    private static IEnumerable<Uri> Addresses(ClientTransportPackage? package, Uri main, IEnumerable<string> targets)
     {
-        var main = DiagnosticLog.ValidateUrl(package?.DiagnosticsUrl);
         var addresses = targets
             .Select(target => package?.DiagnosticsByServer?.GetValueOrDefault(target) is { } url ? new Uri(url) : main)
             .Distinct()
