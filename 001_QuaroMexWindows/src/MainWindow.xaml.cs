@@ -234,6 +234,9 @@ public partial class MainWindow : Window
                 finally
                 {
                     _connecting = false;
+                    // The stage callback made this a cancel button; a failed or cancelled connect
+                    // leaves it idle, and a successful one is relabelled from the real state below.
+                    ConnectButton.Content = "Подключить";
                 }
             }
         });
@@ -352,6 +355,9 @@ public partial class MainWindow : Window
         // awaiting.
         if (_exitInProgress) return;
         _exitInProgress = true;
+        // A connect or update download already running keeps _busy; only the exit's own hold is
+        // released below.
+        var ownsBusy = !_busy;
         _busy = true;
         ExitButton.IsEnabled = false;
         _heartbeatTimer.Stop();
@@ -378,7 +384,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            _busy = false;
+            if (ownsBusy) _busy = false;
         }
     }
 
