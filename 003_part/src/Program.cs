@@ -100,6 +100,11 @@ internal class Program
             {
                 var elevated = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = true, Verb = "runas" };
                 elevated.ArgumentList.Add("--elevated");
+                // The prompt may elevate under an administrator's account, so the user who started
+                // the installer is named here, before elevation.
+                elevated.ArgumentList.Add("--user-sid");
+                elevated.ArgumentList.Add(WindowsIdentity.GetCurrent().User?.Value
+                    ?? throw new InvalidOperationException("Не удалось определить SID пользователя"));
                 foreach (var argument in args.Where(argument => !argument.Equals("--elevated", StringComparison.OrdinalIgnoreCase)))
                     elevated.ArgumentList.Add(argument);
                 Process.Start(elevated);
@@ -149,7 +154,8 @@ internal class Program
             foreach (var name in new[] { "xray.exe", "wintun.dll", "ck-client.exe" })
                 File.Copy(Path.Combine(source, name), Path.Combine(coresDirectory, name), true);
             ExtractThirdPartyLicenses(source, target);
-            var installingUserSid = WindowsIdentity.GetCurrent().User?.Value
+            var sidIndex = Array.FindIndex(args, argument => argument.Equals("--user-sid", StringComparison.OrdinalIgnoreCase));
+            var installingUserSid = (sidIndex >= 0 && sidIndex + 1 < args.Length ? args[sidIndex + 1] : WindowsIdentity.GetCurrent().User?.Value)
                 ?? throw new InvalidOperationException("Не удалось определить SID пользователя");
             using (var settings = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\iConnectRU", true)!)
                 settings.SetValue("AllowedUserSid", installingUserSid, RegistryValueKind.String);
