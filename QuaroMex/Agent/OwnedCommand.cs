@@ -48,25 +48,23 @@ internal static class OwnedCommand
         {
             if(!Path.IsPathFullyQualified(executable)) throw new ArgumentException("Absolute executable required");
             SafeFileHandle job = CreateOwnedJob();
-            AnonymousPipeServerStream? input = null; AnonymousPipeServerStream? output = null; SafeFileHandle? process = null;
+            AnonymousPipeServerStream? childOutput = null; AnonymousPipeServerStream? childError = null; SafeFileHandle? process = null;
             try
             {
-                // Naming follows the child's view: input receives the child's stdout and output
-                // receives its stderr, despite both being read by this side.
-                input = new(PipeDirection.In,HandleInheritability.Inheritable);
-                output = new(PipeDirection.In,HandleInheritability.Inheritable);
+                childOutput = new(PipeDirection.In,HandleInheritability.Inheritable);
+                childError = new(PipeDirection.In,HandleInheritability.Inheritable);
                 using AnonymousPipeServerStream childInput = new(PipeDirection.Out,HandleInheritability.Inheritable);
-                process = StartSuspended(executable,arguments,job,childInput,input,output);
+                process = StartSuspended(executable,arguments,job,childInput,childOutput,childError);
                 // The local copies of the client ends must be closed after launch, or the reads
                 // never see end of stream when the child exits.
-                input.DisposeLocalCopyOfClientHandle();
-                output.DisposeLocalCopyOfClientHandle();
+                childOutput.DisposeLocalCopyOfClientHandle();
+                childError.DisposeLocalCopyOfClientHandle();
                 childInput.DisposeLocalCopyOfClientHandle();
-                return new(job,process,new StreamReader(input,Encoding.UTF8),new StreamReader(output,Encoding.UTF8));
+                return new(job,process,new StreamReader(childOutput,Encoding.UTF8),new StreamReader(childError,Encoding.UTF8));
             }
             catch
             {
-                job.Dispose(); process?.Dispose(); input?.Dispose(); output?.Dispose(); throw;
+                job.Dispose(); process?.Dispose(); childOutput?.Dispose(); childError?.Dispose(); throw;
             }
         }
         /// <summary>
@@ -133,17 +131,17 @@ internal static class OwnedCommand
         // Without a timeout the command gets 30 seconds; the linked source also follows the
         // caller's token.
         combined.CancelAfter(timeout??TimeSpan.FromSeconds(30));
-        SafeFileHandle? job=null; AnonymousPipeServerStream? input=null; AnonymousPipeServerStream? output=null; SafeFileHandle? process=null;
+        SafeFileHandle? job=null; AnonymousPipeServerStream? childOutput=null; AnonymousPipeServerStream? childError=null; SafeFileHandle? process=null;
         try
         {
             job=CreateOwnedJob();
-            input=new(PipeDirection.In,HandleInheritability.Inheritable);
-            output=new(PipeDirection.In,HandleInheritability.Inheritable);
+            childOutput=new(PipeDirection.In,HandleInheritability.Inheritable);
+            childError=new(PipeDirection.In,HandleInheritability.Inheritable);
             using AnonymousPipeServerStream childInput=new(PipeDirection.Out,HandleInheritability.Inheritable);
-            process=StartSuspended(executable,arguments,job,childInput,input,output);
-            input.DisposeLocalCopyOfClientHandle(); output.DisposeLocalCopyOfClientHandle(); childInput.DisposeLocalCopyOfClientHandle(); childInput.Dispose();
-            using StreamReader reader=new(input,Encoding.UTF8);
-            using StreamReader warningsReader=new(output,Encoding.UTF8);
+            process=StartSuspended(executable,arguments,job,childInput,childOutput,childError);
+            childOutput.DisposeLocalCopyOfClientHandle(); childError.DisposeLocalCopyOfClientHandle(); childInput.DisposeLocalCopyOfClientHandle(); childInput.Dispose();
+            using StreamReader reader=new(childOutput,Encoding.UTF8);
+            using StreamReader warningsReader=new(childError,Encoding.UTF8);
             Task<string> outputText=ReadBoundedAsync(reader,combined.Token);
             Task<string> warnings=ReadBoundedAsync(warningsReader,combined.Token);
             Task<uint> exited=WaitForExitAsync(process,combined.Token);
@@ -180,7 +178,7 @@ internal static class OwnedCommand
                 }
             }
         }
-        finally { process?.Dispose(); output?.Dispose(); input?.Dispose(); job?.Dispose(); }
+        finally { process?.Dispose(); childError?.Dispose(); childOutput?.Dispose(); job?.Dispose(); }
     }
     private static SafeFileHandle CreateOwnedJob()
     {
@@ -259,7 +257,7 @@ internal static class OwnedCommand
             // The handle list limits inheritance to exactly these three pipe ends, so other
             // inheritable handles in the agent never leak into the child even though
             // CreateProcessW is called with inherit set to true.
-            if(!UpdateProcThreadAttribute(list,0,ProcThreadAttributeHandleList,handles,(nuint)(3*(nint)IntPtr.Size),IntPtr.Zero,IntPtr.Zero)) throw NativeError();
+            if(!UpdateProcThreadAttribute(list,0,ProcThreadAttributeHandleList,handles,(nuint)(3*IntPtr.Size),IntPtr.Zero,IntPtr.Zero)) throw NativeError();
             // StartupInfo flag 0x100 makes the child use the three pipe handles below as its
             // standard input, output and error; without it they are ignored even though they are
             // inherited.
