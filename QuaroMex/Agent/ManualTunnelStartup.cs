@@ -7,9 +7,9 @@ internal static class ManualTunnelStartup
     internal static async Task EnsureAsync(Func<int?> readStartMode, Func<Task> setManual)
     {
         var current = readStartMode();
-        // Valid start modes run from 0 to 4; anything else, or an unreadable mode, stops before
-        // any change.
-        if (current is null or < 0 or > 4)
+        // Valid start modes run from Boot to Disabled; anything else, or an unreadable mode, stops
+        // before any change.
+        if (current is null or < (int)ServiceStartMode.Boot or > (int)ServiceStartMode.Disabled)
         {
             throw new InvalidOperationException("Не удалось проверить запуск службы VPN");
         }
