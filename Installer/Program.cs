@@ -119,7 +119,7 @@ internal class Program
             WaitForUpdatedProcess(args);
             extractDirectory = ExtractPayload();
             progress.ShowStatus("Проверка компонентов…", 15);
-            var source = extractDirectory!;
+            var source = extractDirectory;
             var appPath = Path.Combine(source, "iConnectRU.exe");
             var agentPath = Path.Combine(source, "iConnectRU.Agent.exe");
             var target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "iConnectRU");
